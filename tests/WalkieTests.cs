@@ -151,8 +151,7 @@ namespace DalroVo.Tests
         {
             var (host, guest) = Session();
             TheGame.Run(0f);
-            TheGame.Hold(host, KeyCode.V);
-            TheGame.Run(0.5f);
+            Talk(host, 0.5f);
             foreach (Player client in new[] { host, guest })
             {
                 GameObject voice = Voice(client, host);
@@ -166,7 +165,7 @@ namespace DalroVo.Tests
 
             TheGame.Hold(host);
             TheGame.Run(0.35f);
-            Assert.Equal(10000f, Voice(guest, host).GetComponent<AudioSource>().maxDistance);
+            Assert.Equal(10000f, Range(guest, host));
             TheGame.Run(0.1f);
             foreach (Player client in new[] { host, guest })
             {
@@ -179,6 +178,7 @@ namespace DalroVo.Tests
             }
             Assert.False(Prop(host, host).gameObject.activeSelf);
         }
+
         [Fact]
         public void TheTalkingFlagDropsAtReleaseAndAPressInsideTheWindowDoesNothing()
         {
