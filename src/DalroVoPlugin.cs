@@ -461,6 +461,7 @@ namespace Alranix.WalkieTalkies
                 if (_localAvatar == null)
                 {
                     Log?.LogWarning("[DalroVo] No local PlayerAvatar yet.");
+                    _bootstrapped = false;
                     return;
                 }
 

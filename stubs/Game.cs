@@ -1,8 +1,9 @@
 // Stand-in for the game that loads DalroVo, not the game itself: the game's own classes the plug-in
 // calls, with only those members, and TheGame, which does what the game does around them. A joining
 // player's voice object is made on every client; a level makes on every client each player's
-// "Player" (avatar, rig, camera, right arm) and the "Energy" HUD; a scene load clears all but the
-// voice objects and raises sceneLoaded. No level art, enemies, movement or voice.
+// "Player" (avatar, rig, camera, right arm), at once or once the level is built, and the "Energy"
+// HUD; a scene load clears all but the voice objects and raises sceneLoaded. No level art, enemies,
+// movement or voice.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,10 +142,21 @@ public static class TheGame
     }
 
     // With no clients named, every client loads the scene, the master first.
-    public static void LoadLevel(params Player[] clients) => Load(clients, true);
-    public static void LoadLobby(params Player[] clients) => Load(clients, false);
+    public static void LoadLevel(params Player[] clients) => Load(clients, true, true);
+    public static void LoadLobby(params Player[] clients) => Load(clients, false, false);
 
-    private static void Load(Player[] clients, bool level)
+    // A level still being built: its players spawn on every client only after that much game time.
+    public static void LoadLevelSpawningAfter(float seconds)
+    {
+        Load(new Player[0], true, false);
+        Run(seconds);
+        foreach (Player client in PhotonNetwork.PlayerList)
+        {
+            As(client, () => Array.ForEach(PhotonNetwork.PlayerList, MakePlayer));
+        }
+    }
+
+    private static void Load(Player[] clients, bool level, bool spawn)
     {
         foreach (Player client in clients.Length > 0 ? clients : PhotonNetwork.PlayerList)
         {
@@ -159,7 +171,7 @@ public static class TheGame
                 if (level)
                 {
                     Directors[client].currentState = GameDirector.gameState.Main;
-                    Array.ForEach(PhotonNetwork.PlayerList, MakePlayer);
+                    if (spawn) Array.ForEach(PhotonNetwork.PlayerList, MakePlayer);
                     MakeHud();
                 }
                 SceneManager.Loaded(level ? "Level" : "Lobby");

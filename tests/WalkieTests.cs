@@ -229,7 +229,7 @@ namespace DalroVo.Tests
         [Fact]
         public void TheHudIsAClonedEnergyHudShowingTheCharge()
         {
-            var (host, _) = Session();
+            var (host, guest) = Session();
             TheGame.Run(0f);
             GameObject hud = Hud(host);
             Assert.Equal(On(host, () => GameObject.Find("Energy")).transform.localPosition.y - 33f, hud.transform.localPosition.y);
@@ -242,6 +242,13 @@ namespace DalroVo.Tests
             TheGame.Hold(host);
             TheGame.Run(2f);
             Assert.Equal("36<b>/</b>40", HudText(host));
+
+            // A level whose avatars spawn late still gets its HUD, full, and props.
+            TheGame.LoadLobby();
+            TheGame.LoadLevelSpawningAfter(0.5f);
+            TheGame.Run(0f);
+            Assert.Equal("40<b>/</b>40", HudText(host));
+            Assert.NotNull(Prop(guest, host));
         }
 
         [Fact]
