@@ -366,8 +366,7 @@ namespace Alranix.WalkieTalkies
             /// </summary>
             private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
             {
-                bool inGame = IsInGame();
-                if (!inGame)
+                if (!IsInGame())
                 {
                     _bootstrapped = false;
 
@@ -1077,8 +1076,7 @@ namespace Alranix.WalkieTalkies
                     return;
                 }
 
-                Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
-                foreach (Renderer renderer in renderers)
+                foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
                 {
                     // A property block changes the color per renderer without creating material
                     // instances, so the shared bundle material stays untouched.
