@@ -1,4 +1,4 @@
-// The jobs of shared/DESIGN.md, through DalroVo loaded once as the mod loader loads it, in the game's
+// The plug-in's jobs, through DalroVo loaded once as the mod loader loads it, in the game's
 // stand-in. The stand-ins keep their state per process: the tests run one at a time, each in a
 // session of its own.
 using System;
